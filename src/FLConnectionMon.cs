@@ -346,6 +346,7 @@ namespace FLConnectionMon
 						lvConnections.Items.Add(lvi);
 					}
 				}
+			}
 				else if (e.DestinationAddress == IPString && e.Protocol == "UDP:" && e.MessageLength == 30) {
 					if (e.ReceiveBuffer[32].ToString() == "6" && e.ReceiveBuffer[33].ToString() == "3" && e.ReceiveBuffer[34].ToString() == "14") {
 						byte[] newBuffer = new byte[14];
@@ -385,7 +386,6 @@ namespace FLConnectionMon
 						lvConnections.Items.Add(lvi);
 					}
 				}
-			}
 		}
 
 		private void sbStatus_PanelClick(object sender, System.Windows.Forms.StatusBarPanelClickEventArgs e)

@@ -77,6 +77,22 @@ public class MonitorTests
 	}
 
 	[Fact]
+	public void ServerPortFiltersLoginsOnlyWhenGiven() {
+		using (Form1 form = StartedForm("2302")) {
+			GameClient.SendLogin(Server, 2303, "other");
+			GameClient.SendLogin(Server, 2302, "given");
+			Assert.True(WaitFor(() => Rows(form).Count == 1));
+			Assert.Equal("given", Rows(form)[0].SubItems[1].Text.TrimEnd('\0'));
+			Find<Button>(form, "btnStop").PerformClick();
+		}
+		using (Form1 form = StartedForm("")) {
+			GameClient.SendLogin(Server, 2303, "any");
+			Assert.True(WaitFor(() => Rows(form).Count == 1));
+			Find<Button>(form, "btnStop").PerformClick();
+		}
+	}
+
+	[Fact]
 	public void RawSocketDescribesEachDatagram() {
 		RawSocket socket = new RawSocket();
 		socket.CreateAndBindSocket(Server);
