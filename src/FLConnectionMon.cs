@@ -301,21 +301,19 @@ namespace FLConnectionMon
 						byte[] newBuffer = new byte[14];
 						int i = 0;
 						// Copies bytes 36 to 49 and drops every zero byte, packing the rest to the
-						// front. Unused slots stay zero, so the decoded string is always 14
-						// characters long with trailing NULs. For example, "ab\0cd" becomes "abcd"
-						// followed by ten NULs.
+						// front. Only the kept bytes are decoded, so "ab\0cd" becomes "abcd".
 						for (int x = 36; x < 50; x++) {
 							if (Convert.ToInt32(e.ReceiveBuffer[x]) != 0) {
 								newBuffer[i] = e.ReceiveBuffer[x];
 								i++;
 							}
 						}
-						sFileName = System.Text.Encoding.ASCII.GetString(newBuffer);
+						sFileName = System.Text.Encoding.ASCII.GetString(newBuffer, 0, i);
 						// Check for duplicates
 						foreach (ListViewItem li in lvConnections.Items) {
-							// The list item holds that full 14-character string, so a duplicate
-							// must match it exactly, together with the source address. On a match
-							// the method returns before any accounts.xml lookup.
+							// A duplicate must match the decoded file name exactly, together with
+							// the source address. On a match the method returns before any
+							// accounts.xml lookup.
 							if (li.SubItems[1].Text == sFileName && li.SubItems[0].Text == e.OriginationAddress) { return; }
 						}
 						if (chkAccountsXML.Checked == true) {
@@ -357,7 +355,7 @@ namespace FLConnectionMon
 								i++;
 							}
 						}
-						sFileName = System.Text.Encoding.ASCII.GetString(newBuffer);
+						sFileName = System.Text.Encoding.ASCII.GetString(newBuffer, 0, i);
 						// Check for duplicates
 						foreach (ListViewItem li in lvConnections.Items) {
 							if (li.SubItems[1].Text == sFileName && li.SubItems[0].Text == e.OriginationAddress) { return; }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
@@ -27,9 +28,10 @@ public class MonitorTests
 		return condition();
 	}
 
-	static Form1 StartedForm(string port) {
+	static Form1 StartedForm(string port, bool resolveNames = false) {
 		Form1 form = new Form1();
 		form.Show();
+		Find<CheckBox>(form, "chkAccountsXML").Checked = resolveNames;
 		Find<TextBox>(form, "txtServerIP").Text = Server;
 		Find<TextBox>(form, "txtServerPort").Text = port;
 		Find<Button>(form, "btnStart").PerformClick();
@@ -65,8 +67,8 @@ public class MonitorTests
 			GameClient.SendLogin(Server, 2302, "xyz");
 			Assert.True(WaitFor(() => Rows(form).Count == 2));
 			Assert.Equal(Server, Rows(form)[0].SubItems[0].Text);
-			Assert.Equal("abc1234", Rows(form)[0].SubItems[1].Text.TrimEnd('\0'));
-			Assert.Equal("xyz", Rows(form)[1].SubItems[1].Text.TrimEnd('\0'));
+			Assert.Equal("abc1234", Rows(form)[0].SubItems[1].Text);
+			Assert.Equal("xyz", Rows(form)[1].SubItems[1].Text);
 
 			Find<Button>(form, "btnStop").PerformClick();
 			Assert.True(Find<TextBox>(form, "txtServerIP").Enabled);
@@ -82,13 +84,46 @@ public class MonitorTests
 			GameClient.SendLogin(Server, 2303, "other");
 			GameClient.SendLogin(Server, 2302, "given");
 			Assert.True(WaitFor(() => Rows(form).Count == 1));
-			Assert.Equal("given", Rows(form)[0].SubItems[1].Text.TrimEnd('\0'));
+			Assert.Equal("given", Rows(form)[0].SubItems[1].Text);
 			Find<Button>(form, "btnStop").PerformClick();
 		}
 		using (Form1 form = StartedForm("")) {
 			GameClient.SendLogin(Server, 2303, "any");
 			Assert.True(WaitFor(() => Rows(form).Count == 1));
 			Find<Button>(form, "btnStop").PerformClick();
+		}
+	}
+
+	[Fact]
+	public void ResolveNamesLooksEachFileNameUpInAccountsXml() {
+		string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		Directory.CreateDirectory(folder);
+		File.WriteAllText(Path.Combine(folder, "accounts.xml"), "<Characters>" +
+			"<Character FileName=\"abcdefg\" Name=\"Alice\" />" +
+			"<Character FileName=\"dup\" Name=\"Bob\" /><Character FileName=\"dup\" Name=\"Carol\" />" +
+			"</Characters>");
+		string before = Environment.CurrentDirectory;
+		Environment.CurrentDirectory = folder;
+		try {
+			using (Form1 form = StartedForm("2302", true)) {
+				GameClient.SendLogin(Server, 2302, "abcdefg");
+				GameClient.SendLogin(Server, 2302, "dup");
+				GameClient.SendLogin(Server, 2302, "none");
+				Assert.True(WaitFor(() => Rows(form).Count == 3));
+				Assert.Equal("Alice", Rows(form)[0].SubItems[2].Text);
+				Assert.Equal("Bob,Carol,", Rows(form)[1].SubItems[2].Text);
+				Assert.Equal("", Rows(form)[2].SubItems[2].Text);
+
+				File.WriteAllText("accounts.xml", "<Characters>");
+				GameClient.SendLogin(Server, 2302, "broken");
+				Assert.True(WaitFor(() => Rows(form).Count == 4));
+				Assert.NotEqual("", Rows(form)[3].SubItems[2].Text);
+				Find<Button>(form, "btnStop").PerformClick();
+			}
+		}
+		finally {
+			Environment.CurrentDirectory = before;
+			Directory.Delete(folder, true);
 		}
 	}
 
