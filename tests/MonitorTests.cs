@@ -94,8 +94,9 @@ public class MonitorTests
 		}
 	}
 
-	[Fact]
-	public void ResolveNamesLooksEachFileNameUpInAccountsXml() {
+	// An empty Server Port takes DataArrival's other branch, which does its own lookup.
+	[Theory, InlineData("2302"), InlineData("")]
+	public void ResolveNamesLooksEachFileNameUpInAccountsXml(string port) {
 		string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		Directory.CreateDirectory(folder);
 		File.WriteAllText(Path.Combine(folder, "accounts.xml"), "<Characters>" +
@@ -105,7 +106,7 @@ public class MonitorTests
 		string before = Environment.CurrentDirectory;
 		Environment.CurrentDirectory = folder;
 		try {
-			using (Form1 form = StartedForm("2302", true)) {
+			using (Form1 form = StartedForm(port, true)) {
 				GameClient.SendLogin(Server, 2302, "abcdefg");
 				GameClient.SendLogin(Server, 2302, "dup");
 				GameClient.SendLogin(Server, 2302, "none");
