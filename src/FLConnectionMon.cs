@@ -297,13 +297,13 @@ namespace FLConnectionMon
 
 			if (txtServerPort.Text.Length > 0) {
 				if (e.DestinationAddress == IPString && e.Protocol == "UDP:" && e.DestinationPort == txtServerPort.Text && e.MessageLength == 30) {
-					if (e.ReceiveBuffer[32].ToString() == "6" && e.ReceiveBuffer[33].ToString() == "3" && e.ReceiveBuffer[34].ToString() == "14") {
+					if (e.ReceiveBuffer[32] == 6 && e.ReceiveBuffer[33] == 3 && e.ReceiveBuffer[34] == 14) {
 						byte[] newBuffer = new byte[14];
 						int i = 0;
 						// Copies bytes 36 to 49 and drops every zero byte, packing the rest to the
 						// front. Only the kept bytes are decoded, so "ab\0cd" becomes "abcd".
 						for (int x = 36; x < 50; x++) {
-							if (Convert.ToInt32(e.ReceiveBuffer[x]) != 0) {
+							if (e.ReceiveBuffer[x] != 0) {
 								newBuffer[i] = e.ReceiveBuffer[x];
 								i++;
 							}
@@ -346,11 +346,11 @@ namespace FLConnectionMon
 				}
 			}
 				else if (e.DestinationAddress == IPString && e.Protocol == "UDP:" && e.MessageLength == 30) {
-					if (e.ReceiveBuffer[32].ToString() == "6" && e.ReceiveBuffer[33].ToString() == "3" && e.ReceiveBuffer[34].ToString() == "14") {
+					if (e.ReceiveBuffer[32] == 6 && e.ReceiveBuffer[33] == 3 && e.ReceiveBuffer[34] == 14) {
 						byte[] newBuffer = new byte[14];
 						int i = 0;
 						for (int x = 36; x < 50; x++) {
-							if (Convert.ToInt32(e.ReceiveBuffer[x]) != 0) {
+							if (e.ReceiveBuffer[x] != 0) {
 								newBuffer[i] = e.ReceiveBuffer[x];
 								i++;
 							}
