@@ -59,7 +59,7 @@ namespace FLConnectionMon
 				// The header's multi-byte fields are in network byte order.
 				int headerLength = (header.ip_verlen & 0x0F) * 4;
 				MessageLength = (ushort)IPAddress.NetworkToHostOrder((short)header.ip_totallength) - headerLength;
-				Protocol = header.ip_protocol == 17 ? "UDP:" : header.ip_protocol + ":";
+				Protocol = header.ip_protocol == (byte)ProtocolType.Udp ? "UDP:" : header.ip_protocol + ":";
 				OriginationAddress = new IPAddress(header.ip_srcaddr).ToString();
 				DestinationAddress = new IPAddress(header.ip_destaddr).ToString();
 				DestinationPort = ((packet[headerLength + 2] << 8) | packet[headerLength + 3]).ToString();
